@@ -22,11 +22,12 @@ namespace ProfileUpdater.Tests
             File.WriteAllText(ProfilePath, Xml);
         }
 
-        private XmlElement Saved(string Path)
+        // Loads the saved file once and returns its Settings root.
+        private XmlElement LoadSettings()
         {
             XmlDocument XmlProfile = new XmlDocument();
             XmlProfile.Load(ProfilePath);
-            return (XmlElement)XmlProfile.SelectSingleNode(Path);
+            return (XmlElement)XmlProfile.SelectSingleNode("Settings");
         }
 
         private static string[] AttributeNames(XmlElement Element)
@@ -35,9 +36,9 @@ namespace ProfileUpdater.Tests
         }
 
         // Checks that the saved Device lists the 1.3 attributes in order, with these values.
-        private void AssertDevice(params string[] Values)
+        private static void AssertDevice(XmlElement Settings, params string[] Values)
         {
-            XmlElement Device = Saved("Settings/Device");
+            XmlElement Device = (XmlElement)Settings.SelectSingleNode("Device");
             Assert.Equal(new[] { "BaseType", "WheelType", "SWType", "PedalType", "BME", "APM" }, AttributeNames(Device));
             Assert.Equal(Values, AttributeNames(Device).Select(Name => Device.GetAttribute(Name)).ToArray());
         }
@@ -50,21 +51,21 @@ namespace ProfileUpdater.Tests
 
             Assert.Equal(0, PWSProfile.Update(ProfilePath, "1.0", "1.3"));
 
-            XmlElement Settings = Saved("Settings");
+            XmlElement Settings = LoadSettings();
             Assert.Equal(new[] { "Version" }, AttributeNames(Settings));
             Assert.Equal("1.3", Settings.GetAttribute("Version"));
 
-            AssertDevice("2", "13", "4", "2", "1", "False");
+            AssertDevice(Settings, "2", "13", "4", "2", "1", "False");
 
-            Assert.Null(Saved("Settings/TuningMenu/LIN"));
-            Assert.Equal("FFS", Saved("Settings/TuningMenu").LastChild.Name);
-            Assert.Equal("5", Saved("Settings/TuningMenu/FFS").InnerText);
+            Assert.Null(Settings.SelectSingleNode("TuningMenu/LIN"));
+            Assert.Equal("FFS", Settings.SelectSingleNode("TuningMenu").LastChild.Name);
+            Assert.Equal("5", Settings.SelectSingleNode("TuningMenu/FFS").InnerText);
 
             foreach (string Block in new[] { "RevLedRaw", "RevLedRawBase" })
             {
-                Assert.Equal("6500", Saved("Settings/" + Block + "/RpmSliderRaw1").InnerText);
-                Assert.Equal("8200", Saved("Settings/" + Block + "/RpmSliderRawFlash").InnerText);
-                Assert.Equal("False", Saved("Settings/" + Block + "/Rpm").GetAttribute("Disabled"));
+                Assert.Equal("6500", Settings.SelectSingleNode(Block + "/RpmSliderRaw1").InnerText);
+                Assert.Equal("8200", Settings.SelectSingleNode(Block + "/RpmSliderRawFlash").InnerText);
+                Assert.Equal("False", ((XmlElement)Settings.SelectSingleNode(Block + "/Rpm")).GetAttribute("Disabled"));
             }
             Assert.Equal("RevLedRawBase", Settings.LastChild.Name);
         }
@@ -81,16 +82,17 @@ namespace ProfileUpdater.Tests
 
             Assert.Equal(0, PWSProfile.Update(ProfilePath, "1.1", "1.3"));
 
-            Assert.Equal("1.3", Saved("Settings").GetAttribute("Version"));
-            Assert.Equal("1", Saved("Settings/Device").GetAttribute("BaseType"));
-            Assert.Equal("0", Saved("Settings/RevLed/RpmSliderFlashIntervall").InnerText);
-            Assert.Equal("0", Saved("Settings/RevLedRaw/RpmSliderRawFlashIntervall").InnerText);
-            Assert.Equal("0", Saved("Settings/RevLedBase/RpmSliderFlashIntervall").InnerText);
-            Assert.Equal("150", Saved("Settings/RevLedRawBase/RpmSliderRawFlashIntervall").InnerText);
-            Assert.Single(Saved("Settings/RevLedRaw").ChildNodes);
-            Assert.Null(Saved("Settings/TuningMenu/LIN"));
-            Assert.Equal("7", Saved("Settings/TuningMenu").LastChild.InnerText);
-            Assert.Equal("FFS", Saved("Settings/TuningMenu").LastChild.Name);
+            XmlElement Settings = LoadSettings();
+            Assert.Equal("1.3", Settings.GetAttribute("Version"));
+            Assert.Equal("1", ((XmlElement)Settings.SelectSingleNode("Device")).GetAttribute("BaseType"));
+            Assert.Equal("0", Settings.SelectSingleNode("RevLed/RpmSliderFlashIntervall").InnerText);
+            Assert.Equal("0", Settings.SelectSingleNode("RevLedRaw/RpmSliderRawFlashIntervall").InnerText);
+            Assert.Equal("0", Settings.SelectSingleNode("RevLedBase/RpmSliderFlashIntervall").InnerText);
+            Assert.Equal("150", Settings.SelectSingleNode("RevLedRawBase/RpmSliderRawFlashIntervall").InnerText);
+            Assert.Single(Settings.SelectSingleNode("RevLedRaw").ChildNodes);
+            Assert.Null(Settings.SelectSingleNode("TuningMenu/LIN"));
+            Assert.Equal("7", Settings.SelectSingleNode("TuningMenu").LastChild.InnerText);
+            Assert.Equal("FFS", Settings.SelectSingleNode("TuningMenu").LastChild.Name);
         }
 
         [Fact]
@@ -101,8 +103,9 @@ namespace ProfileUpdater.Tests
 
             Assert.Equal(0, PWSProfile.Update(ProfilePath, "1.2", "1.3"));
 
-            Assert.Equal("1.3", Saved("Settings").GetAttribute("Version"));
-            AssertDevice("2", "13", "4", "2", "1", "False");
+            XmlElement Settings = LoadSettings();
+            Assert.Equal("1.3", Settings.GetAttribute("Version"));
+            AssertDevice(Settings, "2", "13", "4", "2", "1", "False");
         }
 
         [Fact]
@@ -138,8 +141,9 @@ namespace ProfileUpdater.Tests
             WriteProfile("<Settings Version=\"1.0\"><Device Base=\"9\" Rim=\"4\" Pedal=\"2\" BME=\"1\" /></Settings>");
 
             Assert.Equal(0, PWSProfile.Update(ProfilePath, "1.0", "1.3"));
-            Assert.Equal("0", Saved("Settings/Device").GetAttribute("BaseType"));
-            Assert.Equal("9", Saved("Settings/Device").GetAttribute("WheelType"));
+            XmlElement Device = (XmlElement)LoadSettings().SelectSingleNode("Device");
+            Assert.Equal("0", Device.GetAttribute("BaseType"));
+            Assert.Equal("9", Device.GetAttribute("WheelType"));
         }
     }
 }
