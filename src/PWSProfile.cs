@@ -150,12 +150,12 @@ namespace ProfileUpdater
                 if (XmlTuningMenuNode != null)
                 {
                     // A TuningMenu without a LIN child throws here and fails the whole step.
-                    XmlNode XmlFFSNode = XmlTuningMenuNode.SelectSingleNode("LIN");
-                    string LIN = XmlFFSNode.InnerText.ToString();
+                    XmlNode XmlLINNode = XmlTuningMenuNode.SelectSingleNode("LIN");
+                    string LIN = XmlLINNode.InnerText.ToString();
 
                     // LIN is replaced by an FFS element holding the same text. FFS is appended, so
                     // it moves to the end of TuningMenu.
-                    XmlTuningMenuNode.RemoveChild(XmlFFSNode);
+                    XmlTuningMenuNode.RemoveChild(XmlLINNode);
 
                     XmlElement XmlElem = XmlProfile.CreateElement("FFS");
                     XmlElem.InnerText = LIN;
@@ -403,10 +403,10 @@ namespace ProfileUpdater
                 // LIN is renamed to FFS and moved to the end of TuningMenu, as in the 1.0 step.
                 if (XmlTuningMenuNode != null)
                 {
-                    XmlNode XmlFFSNode = XmlTuningMenuNode.SelectSingleNode("LIN");
-                    string LIN = XmlFFSNode.InnerText.ToString();
+                    XmlNode XmlLINNode = XmlTuningMenuNode.SelectSingleNode("LIN");
+                    string LIN = XmlLINNode.InnerText.ToString();
 
-                    XmlTuningMenuNode.RemoveChild(XmlFFSNode);
+                    XmlTuningMenuNode.RemoveChild(XmlLINNode);
 
                     XmlElement XmlElem = XmlProfile.CreateElement("FFS");
                     XmlElem.InnerText = LIN;
