@@ -90,8 +90,7 @@ namespace ProfileUpdater
 
                 // All root attributes were removed above, so Version is the only attribute the
                 // root keeps.
-                XmlAttribute Atb = null;
-                Atb = XmlProfile.CreateAttribute("Version");
+                XmlAttribute Atb = XmlProfile.CreateAttribute("Version");
                 Atb.Value = "1.2";
                 XmlSettingsNode.Attributes.Append(Atb);
 
@@ -102,10 +101,10 @@ namespace ProfileUpdater
 
                 // The old values must be read before RemoveAll below, which drops them. A missing
                 // Base, Rim, Pedal or BME attribute throws here.
-                string WheelType = XmlDeviceNode.Attributes["Base"].Value.ToString();
-                string SWType    = XmlDeviceNode.Attributes["Rim"].Value.ToString();
-                string PedalType = XmlDeviceNode.Attributes["Pedal"].Value.ToString();
-                string BME       = XmlDeviceNode.Attributes["BME"].Value.ToString();
+                string WheelType = XmlDeviceNode.Attributes["Base"].Value;
+                string SWType    = XmlDeviceNode.Attributes["Rim"].Value;
+                string PedalType = XmlDeviceNode.Attributes["Pedal"].Value;
+                string BME       = XmlDeviceNode.Attributes["BME"].Value;
 
                 // The old Base code becomes the new BaseType, and Base itself is kept as
                 // WheelType. For example, Base "13" gives BaseType "2" and WheelType "13". Any
@@ -151,7 +150,7 @@ namespace ProfileUpdater
                 {
                     // A TuningMenu without a LIN child throws here and fails the whole step.
                     XmlNode XmlLINNode = XmlTuningMenuNode.SelectSingleNode("LIN");
-                    string LIN = XmlLINNode.InnerText.ToString();
+                    string LIN = XmlLINNode.InnerText;
 
                     // LIN is replaced by an FFS element holding the same text. FFS is appended, so
                     // it moves to the end of TuningMenu.
@@ -199,8 +198,7 @@ namespace ProfileUpdater
                 // to "False".
                 XmlElement XmlInnerElem14 = XmlProfile.CreateElement("Rpm");
                 XmlInnerElem14.InnerText = "18321838899";
-                XmlAttribute XmlRpmDisabledAttribute = null;
-                XmlRpmDisabledAttribute = XmlProfile.CreateAttribute("Disabled");
+                XmlAttribute XmlRpmDisabledAttribute = XmlProfile.CreateAttribute("Disabled");
                 XmlRpmDisabledAttribute.Value = "False";
                 XmlInnerElem14.Attributes.Append(XmlRpmDisabledAttribute);
 
@@ -253,7 +251,6 @@ namespace ProfileUpdater
 
                 XmlInnerElem14 = XmlProfile.CreateElement("Rpm");
                 XmlInnerElem14.InnerText = "18321838899";
-                XmlRpmDisabledAttribute = null;
                 XmlRpmDisabledAttribute = XmlProfile.CreateAttribute("Disabled");
                 XmlRpmDisabledAttribute.Value = "False";
                 XmlInnerElem14.Attributes.Append(XmlRpmDisabledAttribute);
@@ -281,7 +278,7 @@ namespace ProfileUpdater
                 //Save XML file
                 XmlProfile.Save(File);
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
                 return "0";
             }
@@ -307,8 +304,7 @@ namespace ProfileUpdater
                 //Remove all attribut and append new attribute with version.
                 XmlSettingsNode.Attributes.RemoveAll();
 
-                XmlAttribute Atb = null;
-                Atb = XmlProfile.CreateAttribute("Version");
+                XmlAttribute Atb = XmlProfile.CreateAttribute("Version");
                 Atb.Value = "1.2";
                 XmlSettingsNode.Attributes.Append(Atb);
 
@@ -319,10 +315,10 @@ namespace ProfileUpdater
 
                 // As in the 1.0 step, the values are read before RemoveAll, and any missing
                 // attribute throws.
-                string WheelType = XmlDeviceNode.Attributes["Base"].Value.ToString();
-                string SWType = XmlDeviceNode.Attributes["Rim"].Value.ToString();
-                string PedalType = XmlDeviceNode.Attributes["Pedal"].Value.ToString();
-                string BME = XmlDeviceNode.Attributes["BME"].Value.ToString();
+                string WheelType = XmlDeviceNode.Attributes["Base"].Value;
+                string SWType = XmlDeviceNode.Attributes["Rim"].Value;
+                string PedalType = XmlDeviceNode.Attributes["Pedal"].Value;
+                string BME = XmlDeviceNode.Attributes["BME"].Value;
 
                 if (WheelType == "10") BaseType = "1";
                 else if (WheelType == "11") BaseType = "3";
@@ -365,7 +361,7 @@ namespace ProfileUpdater
                 {
                     XmlNode XmlItemNode = XmlRevLedNode.SelectSingleNode("RpmSliderFlashIntervall");
 
-                    if (XmlItemNode.InnerText.ToString() == "99") XmlItemNode.InnerText = "0";
+                    if (XmlItemNode.InnerText == "99") XmlItemNode.InnerText = "0";
                 }
 
                 //Set value if RevLedRaw
@@ -375,7 +371,7 @@ namespace ProfileUpdater
                 {
                     XmlNode XmlItemNode = XmlRevLedRawNode.SelectSingleNode("RpmSliderRawFlashIntervall");
 
-                    if (XmlItemNode.InnerText.ToString() == "99") XmlItemNode.InnerText = "0";
+                    if (XmlItemNode.InnerText == "99") XmlItemNode.InnerText = "0";
                 }
 
                 //Set value if RevLedBase
@@ -385,7 +381,7 @@ namespace ProfileUpdater
                 {
                     XmlNode XmlItemNode = XmlRevLedBaseNode.SelectSingleNode("RpmSliderFlashIntervall");
 
-                    if (XmlItemNode.InnerText.ToString() == "99") XmlItemNode.InnerText = "0";
+                    if (XmlItemNode.InnerText == "99") XmlItemNode.InnerText = "0";
                 }
                 //Set value if RevLedRawBase
                 XmlNode XmlRevLedRawBaseNode = XmlSettingsNode.SelectSingleNode("RevLedRawBase");
@@ -394,7 +390,7 @@ namespace ProfileUpdater
                 {
                     XmlNode XmlItemNode = XmlRevLedRawBaseNode.SelectSingleNode("RpmSliderRawFlashIntervall");
 
-                    if (XmlItemNode.InnerText.ToString() == "99") XmlItemNode.InnerText = "0";
+                    if (XmlItemNode.InnerText == "99") XmlItemNode.InnerText = "0";
                 }
 
                 //Modify tuning menu node (FFS rename/ move to just under tuning menu node)
@@ -404,7 +400,7 @@ namespace ProfileUpdater
                 if (XmlTuningMenuNode != null)
                 {
                     XmlNode XmlLINNode = XmlTuningMenuNode.SelectSingleNode("LIN");
-                    string LIN = XmlLINNode.InnerText.ToString();
+                    string LIN = XmlLINNode.InnerText;
 
                     XmlTuningMenuNode.RemoveChild(XmlLINNode);
 
@@ -416,7 +412,7 @@ namespace ProfileUpdater
                 //Save XML file
                 XmlProfile.Save(File);
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
                 return "0";
             }
@@ -441,37 +437,35 @@ namespace ProfileUpdater
                 //Remove all attribut and append new attribute with version.
                 XmlSettingsNode.Attributes.RemoveAll();
 
-                XmlAttribute Atb = null;
-                Atb = XmlProfile.CreateAttribute("Version");
+                XmlAttribute Atb = XmlProfile.CreateAttribute("Version");
                 Atb.Value = "1.3";
                 XmlSettingsNode.Attributes.Append(Atb);
 
                 //Modify device node attributes
                 XmlNode XmlDeviceNode = XmlSettingsNode.SelectSingleNode("Device");
 
-                Atb = null;
                 Atb = XmlProfile.CreateAttribute("BaseType");
                 // XmlAttributeCollection.Append removes an attribute that already has the same
                 // name. Each value is read before its Append, so the value is kept and only the
                 // attribute is moved to the end. The five attributes keep their order, and APM
                 // ends up last.
-                Atb.Value = XmlDeviceNode.Attributes["BaseType"].Value.ToString();
+                Atb.Value = XmlDeviceNode.Attributes["BaseType"].Value;
                 XmlDeviceNode.Attributes.Append(Atb);
 
                 Atb = XmlProfile.CreateAttribute("WheelType");
-                Atb.Value = XmlDeviceNode.Attributes["WheelType"].Value.ToString();
+                Atb.Value = XmlDeviceNode.Attributes["WheelType"].Value;
                 XmlDeviceNode.Attributes.Append(Atb);
 
                 Atb = XmlProfile.CreateAttribute("SWType");
-                Atb.Value = XmlDeviceNode.Attributes["SWType"].Value.ToString();
+                Atb.Value = XmlDeviceNode.Attributes["SWType"].Value;
                 XmlDeviceNode.Attributes.Append(Atb);
 
                 Atb = XmlProfile.CreateAttribute("PedalType");
-                Atb.Value = XmlDeviceNode.Attributes["PedalType"].Value.ToString();
+                Atb.Value = XmlDeviceNode.Attributes["PedalType"].Value;
                 XmlDeviceNode.Attributes.Append(Atb);
 
                 Atb = XmlProfile.CreateAttribute("BME");
-                Atb.Value = XmlDeviceNode.Attributes["BME"].Value.ToString();
+                Atb.Value = XmlDeviceNode.Attributes["BME"].Value;
                 XmlDeviceNode.Attributes.Append(Atb);
 
                 // APM is always written as "False", and an existing APM attribute is replaced.
@@ -482,7 +476,7 @@ namespace ProfileUpdater
                 //Save XML file
                 XmlProfile.Save(File);
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
                 return "0";
             }
