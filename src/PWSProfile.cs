@@ -118,7 +118,7 @@ namespace ProfileUpdater
                 else if (WheelType == "16") BaseType = "7";
                 else if (WheelType == "17") BaseType = "10";
 
-                //Remove all attribut and append new attribute with version.
+                //Remove all attributes and append the new ones in their place.
                 XmlDeviceNode.Attributes.RemoveAll();
 
                 // The attributes are appended in this order, so the saved file lists them as
